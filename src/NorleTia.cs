@@ -2,6 +2,7 @@ namespace NorleTia
 {
     using System;
     using System.Diagnostics;
+    using System.Globalization;
     using System.Runtime.CompilerServices;
     using System.Runtime.InteropServices;
     using System.Xml;
@@ -66,9 +67,9 @@ namespace NorleTia
                     return 3;
                 }
                 XmlNode node = documentElement.SelectSingleNode("/GeocodeResponse/result/geometry/location/lat");
-                _lat = Convert.ToDouble(node.InnerXml.ToString());
+                _lat = Convert.ToDouble(node.InnerXml.ToString(), CultureInfo.InvariantCulture);
                 node = documentElement.SelectSingleNode("/GeocodeResponse/result/geometry/location/lng");
-                _long = Convert.ToDouble(node.InnerXml.ToString());
+                _long = Convert.ToDouble(node.InnerXml.ToString(), CultureInfo.InvariantCulture);
                 if (_show)
                 {
                     this.ShowPosGoogleMaps(_lat, _long);
@@ -114,10 +115,10 @@ namespace NorleTia
                 // first result wins.
                 XmlNodeList elementsByTagName = documentElement.GetElementsByTagName("Latitude");
                 XmlNode node = elementsByTagName[0];
-                _lat = Convert.ToDouble(node.InnerText);
+                _lat = Convert.ToDouble(node.InnerText, CultureInfo.InvariantCulture);
                 elementsByTagName = documentElement.GetElementsByTagName("Longitude");
                 node = elementsByTagName[0];
-                _long = Convert.ToDouble(node.InnerText);
+                _long = Convert.ToDouble(node.InnerText, CultureInfo.InvariantCulture);
                 if (_show)
                 {
                     this.ShowPosBingMaps(_lat, _long);
@@ -151,17 +152,17 @@ namespace NorleTia
         }
 
         /// <summary>
-        /// Coordinates are appended with the current culture's number format, so a comma decimal
-        /// separator would also split the pair.
+        /// Coordinates are appended in the invariant culture, so only the comma between them
+        /// splits the pair.
         /// </summary>
         private string BuildTimeDistURLFromGeoPosGoogleMaps(double _fromLat, double _fromLong, double _toLat, double _toLong, int _mode, int _avoid)
         {
             string str = "http://maps.googleapis.com/maps/api/distancematrix/xml?origins=";
-            str = str + _fromLat + ",";
-            str = str + _fromLong;
+            str = str + _fromLat.ToString(CultureInfo.InvariantCulture) + ",";
+            str = str + _fromLong.ToString(CultureInfo.InvariantCulture);
             str = str + "&destinations=";
-            str = str + _toLat + ",";
-            str = str + _toLong;
+            str = str + _toLat.ToString(CultureInfo.InvariantCulture) + ",";
+            str = str + _toLong.ToString(CultureInfo.InvariantCulture);
             str = str + "&mode=";
             // Unknown mode values fall back to driving; unknown avoid values add no avoid
             // parameter.
@@ -283,7 +284,7 @@ namespace NorleTia
                 // Distance Matrix returns duration in seconds and distance in metres.
                 _time = Convert.ToInt32(node.InnerXml.ToString());
                 node = documentElement.SelectSingleNode("/DistanceMatrixResponse/row/element/distance/value");
-                _distance = Convert.ToDouble(node.InnerXml.ToString());
+                _distance = Convert.ToDouble(node.InnerXml.ToString(), CultureInfo.InvariantCulture);
                 if (_show)
                 {
                     this.ShowMapFromGeoPosGoogleMaps(_fromLat, _fromLong, _toLat, _toLong);
@@ -317,7 +318,7 @@ namespace NorleTia
                 XmlNode node = elementsByTagName[0];
                 // Bing returns kilometres here, so the result is scaled to metres to match the
                 // Google branch, e.g. 12.5 km becomes 12500 m.
-                _distance = Convert.ToDouble(node.InnerText) * 1000.0;
+                _distance = Convert.ToDouble(node.InnerText, CultureInfo.InvariantCulture) * 1000.0;
                 elementsByTagName = documentElement.GetElementsByTagName("TravelDuration");
                 node = elementsByTagName[0];
                 // Convert.ToInt32 throws on a fractional duration, which would send a good
@@ -343,11 +344,11 @@ namespace NorleTia
         {
             // The path always names the Driving route even when travelMode selects another mode.
             string str = "http://dev.virtualearth.net/REST/V1/Routes/Driving?o=xml&wp.0=";
-            str = str + _fromLat + ",";
-            str = str + _fromLong;
+            str = str + _fromLat.ToString(CultureInfo.InvariantCulture) + ",";
+            str = str + _fromLong.ToString(CultureInfo.InvariantCulture);
             str = str + "&wp.1=";
-            str = str + _toLat + ",";
-            str = str + _toLong;
+            str = str + _toLat.ToString(CultureInfo.InvariantCulture) + ",";
+            str = str + _toLong.ToString(CultureInfo.InvariantCulture);
             str = str + "&travelMode=";
             switch (_mode)
             {
@@ -395,7 +396,7 @@ namespace NorleTia
 
         private void ShowPosGoogleMaps(double _lat, double _long)
         {
-            string startInfo = "http://maps.google.com/maps?f=q&hl=en&q=" + _lat.ToString() + "," + _long.ToString();
+            string startInfo = "http://maps.google.com/maps?f=q&hl=en&q=" + _lat.ToString(CultureInfo.InvariantCulture) + "," + _long.ToString(CultureInfo.InvariantCulture);
             // Process.Start with a URL opens the default browser; it runs on the calling thread
             // and throws if no handler is registered.
             Process.Start(startInfo);
@@ -403,8 +404,8 @@ namespace NorleTia
 
         private void ShowMapFromGeoPosGoogleMaps(double _fromLat, double _fromLong, double _toLat, double _toLong)
         {
-            string startInfo = "http://maps.google.com/maps?saddr=" + _fromLat.ToString() + "," + _fromLong.ToString();
-            startInfo = startInfo + "&daddr=" + _toLat.ToString() + "," + _toLong.ToString();
+            string startInfo = "http://maps.google.com/maps?saddr=" + _fromLat.ToString(CultureInfo.InvariantCulture) + "," + _fromLong.ToString(CultureInfo.InvariantCulture);
+            startInfo = startInfo + "&daddr=" + _toLat.ToString(CultureInfo.InvariantCulture) + "," + _toLong.ToString(CultureInfo.InvariantCulture);
             Process.Start(startInfo);
         }
 
@@ -417,14 +418,14 @@ namespace NorleTia
 
         private void ShowPosBingMaps(double _lat, double _long)
         {
-            string startInfo = "http://www.bing.com/maps/?v=2&where1=" + _lat.ToString() + "," + _long.ToString();
+            string startInfo = "http://www.bing.com/maps/?v=2&where1=" + _lat.ToString(CultureInfo.InvariantCulture) + "," + _long.ToString(CultureInfo.InvariantCulture);
             Process.Start(startInfo);
         }
 
         private void ShowMapFromGeoPosBingMaps(double _fromLat, double _fromLong, double _toLat, double _toLong)
         {
-            string startInfo = "http://bing.com/maps/default.aspx?v=2&rtp=pos." + _fromLat.ToString() + "_" + _fromLong.ToString();
-            startInfo = startInfo + "~pos." + _toLat.ToString() + "_" + _toLong.ToString();
+            string startInfo = "http://bing.com/maps/default.aspx?v=2&rtp=pos." + _fromLat.ToString(CultureInfo.InvariantCulture) + "_" + _fromLong.ToString(CultureInfo.InvariantCulture);
+            startInfo = startInfo + "~pos." + _toLat.ToString(CultureInfo.InvariantCulture) + "_" + _toLong.ToString(CultureInfo.InvariantCulture);
             Process.Start(startInfo);
         }
     }
