@@ -55,8 +55,14 @@ namespace NorleTia
                 XmlTextReader reader = new XmlTextReader(uriString);
                 reader.DtdProcessing = DtdProcessing.Ignore;
                 XmlDocument document = new XmlDocument();
-                document.Load(reader);
-                reader.Close();
+                try
+                {
+                    document.Load(reader);
+                }
+                finally
+                {
+                    reader.Close();
+                }
                 XmlElement documentElement = document.DocumentElement;
                 XmlNodeList statusNodes = documentElement.GetElementsByTagName("status");
                 // Only the quota status is singled out; other non-OK statuses fall through to the
@@ -86,11 +92,13 @@ namespace NorleTia
 
         private string BuildGeoPosURLGoogleMaps(string _address1, string _address2, string _postCode, string _city, string _country)
         {
-            // Only spaces are escaped; city and country go in unescaped, and the pipe joins the
-            // five parts into one query.
-            _postCode = _postCode.Replace(" ", "%20");
-            _address1 = _address1.Replace(" ", "%20");
-            _address2 = _address2.Replace(" ", "%20");
+            // Each part is escaped, so an ampersand, hash or question mark stays in its part, and
+            // the pipe joins the five parts into one query.
+            _postCode = Uri.EscapeDataString(_postCode);
+            _address1 = Uri.EscapeDataString(_address1);
+            _address2 = Uri.EscapeDataString(_address2);
+            _city = Uri.EscapeDataString(_city);
+            _country = Uri.EscapeDataString(_country);
             string str = "http://maps.googleapis.com/maps/api/geocode/xml?address=";
             str = str + _address1 + "|";
             str = str + _address2 + "|";
@@ -108,8 +116,14 @@ namespace NorleTia
                 XmlTextReader reader = new XmlTextReader(uriString);
                 reader.DtdProcessing = DtdProcessing.Ignore;
                 XmlDocument document = new XmlDocument();
-                document.Load(reader);
-                reader.Close();
+                try
+                {
+                    document.Load(reader);
+                }
+                finally
+                {
+                    reader.Close();
+                }
                 XmlElement documentElement = document.DocumentElement;
                 // The first Latitude element in the document is taken, so with several matches the
                 // first result wins.
@@ -134,14 +148,16 @@ namespace NorleTia
         }
 
         /// <summary>
-        /// Address parts become path segments joined by commas; an empty part still leaves its
-        /// comma in place.
+        /// Address parts, each escaped, become one path segment joined by commas; an empty part
+        /// still leaves its comma in place.
         /// </summary>
         private string BuildGeoPosURLBingMaps(string _address1, string _address2, string _postCode, string _city, string _country, string _bingMapsKey)
         {
-            _postCode = _postCode.Replace(" ", "%20");
-            _address1 = _address1.Replace(" ", "%20");
-            _address2 = _address2.Replace(" ", "%20");
+            _postCode = Uri.EscapeDataString(_postCode);
+            _address1 = Uri.EscapeDataString(_address1);
+            _address2 = Uri.EscapeDataString(_address2);
+            _city = Uri.EscapeDataString(_city);
+            _country = Uri.EscapeDataString(_country);
             string str = "http://dev.virtualearth.net/REST/v1/Locations/";
             str = str + _address1 + ",";
             str = str + _address2 + ",";
@@ -271,8 +287,14 @@ namespace NorleTia
                 XmlTextReader reader = new XmlTextReader(uriString);
                 reader.DtdProcessing = DtdProcessing.Ignore;
                 XmlDocument document = new XmlDocument();
-                document.Load(reader);
-                reader.Close();
+                try
+                {
+                    document.Load(reader);
+                }
+                finally
+                {
+                    reader.Close();
+                }
                 XmlElement documentElement = document.DocumentElement;
                 XmlNodeList statusNodes = documentElement.GetElementsByTagName("status");
                 if (statusNodes.Count > 0 && statusNodes[0].InnerText == "OVER_QUERY_LIMIT")
@@ -311,8 +333,14 @@ namespace NorleTia
                 XmlTextReader reader = new XmlTextReader(uriString);
                 reader.DtdProcessing = DtdProcessing.Ignore;
                 XmlDocument document = new XmlDocument();
-                document.Load(reader);
-                reader.Close();
+                try
+                {
+                    document.Load(reader);
+                }
+                finally
+                {
+                    reader.Close();
+                }
                 XmlElement documentElement = document.DocumentElement;
                 XmlNodeList elementsByTagName = documentElement.GetElementsByTagName("TravelDistance");
                 XmlNode node = elementsByTagName[0];

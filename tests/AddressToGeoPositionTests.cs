@@ -16,14 +16,16 @@ namespace NorleTia.Tests
         }
 
         [Theory]
-        [InlineData(0)]
-        [InlineData(1)]
-        public void FindsAGazetteerAddress(int _engine)
+        [InlineData(0, "Rue de la Loi 16")]
+        [InlineData(1, "Rue de la Loi 16")]
+        [InlineData(0, "Rue de la Loi 16 #3")]
+        [InlineData(1, "Rue Haute 1 & 3")]
+        public void FindsAGazetteerAddress(int _engine, string _address1)
         {
             double lat = 1.0;
             double lng = 2.0;
             string errorMsg = null;
-            int code = this.locator.AddressToGeoPosition("Rue de la Loi 16", "", "1000", "Brussels", "Belgium", ref lat, ref lng, false, ref errorMsg, _engine, "key");
+            int code = this.locator.AddressToGeoPosition(_address1, "", "1000", "Brussels", "Belgium", ref lat, ref lng, false, ref errorMsg, _engine, "key");
             Assert.Equal(0, code);
             Assert.Equal(50.8466, lat);
             Assert.Equal(4.3528, lng);
