@@ -242,29 +242,28 @@ namespace NorleTia
 
         /// <summary>
         /// Haversine great-circle distance in metres on a 6367 km sphere, rounded to 2 decimals.
-        /// One degree of latitude along a meridian gives about 6367000 * 0.017453 = 111125.9 m.
+        /// One degree of latitude along a meridian gives 6367000 * pi / 180, about 111125.1 m.
         /// </summary>
         public double CalculateDistance(double _fromLat, double _fromLong, double _toLat, double _toLong)
         {
-            double num = 6367.0;
-            double d = this.DegreeToRadian(Convert.ToDouble(_fromLat)) - this.DegreeToRadian(Convert.ToDouble(_toLat));
-            double num3 = this.DegreeToRadian(Convert.ToDouble(_fromLong)) - this.DegreeToRadian(Convert.ToDouble(_toLong));
-            double num4 = (Math.Sin(d / 2.0) * Math.Sin(d / 2.0)) + (((Math.Cos(this.DegreeToRadian(Convert.ToDouble(_toLat))) * Math.Cos(this.DegreeToRadian(Convert.ToDouble(_fromLat)))) * Math.Sin(num3 / 2.0)) * Math.Sin(num3 / 2.0));
+            double earthRadiusKm = 6367.0;
+            double deltaLat = this.DegreeToRadian(_fromLat) - this.DegreeToRadian(_toLat);
+            double deltaLong = this.DegreeToRadian(_fromLong) - this.DegreeToRadian(_toLong);
+            double a = (Math.Sin(deltaLat / 2.0) * Math.Sin(deltaLat / 2.0)) + (((Math.Cos(this.DegreeToRadian(_toLat)) * Math.Cos(this.DegreeToRadian(_fromLat))) * Math.Sin(deltaLong / 2.0)) * Math.Sin(deltaLong / 2.0));
             // Atan2 of sqrt(a) and sqrt(1 - a) keeps the central angle accurate for both tiny and
             // near-antipodal separations.
-            double num5 = 2.0 * Math.Atan2(Math.Sqrt(num4), Math.Sqrt(1.0 - num4));
-            double num6 = (num5 * num) * 1000.0;
-            return Math.Round(num6, 2);
+            double centralAngle = 2.0 * Math.Atan2(Math.Sqrt(a), Math.Sqrt(1.0 - a));
+            return Math.Round((centralAngle * earthRadiusKm) * 1000.0, 2);
         }
 
         private double DegreeToRadian(double _angle)
         {
-            return ((3.1415926535897931 * _angle) / 180.0);
+            return ((Math.PI * _angle) / 180.0);
         }
 
         private double RadianToDegree(double _angle)
         {
-            return ((180.0 * _angle) / 3.1415926535897931);
+            return ((180.0 * _angle) / Math.PI);
         }
 
         [DllImport("wininet.dll")]
