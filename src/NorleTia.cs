@@ -73,9 +73,9 @@ namespace NorleTia
                     return 3;
                 }
                 XmlNode node = documentElement.SelectSingleNode("/GeocodeResponse/result/geometry/location/lat");
-                _lat = Convert.ToDouble(node.InnerXml.ToString(), CultureInfo.InvariantCulture);
+                _lat = Convert.ToDouble(node.InnerXml, CultureInfo.InvariantCulture);
                 node = documentElement.SelectSingleNode("/GeocodeResponse/result/geometry/location/lng");
-                _long = Convert.ToDouble(node.InnerXml.ToString(), CultureInfo.InvariantCulture);
+                _long = Convert.ToDouble(node.InnerXml, CultureInfo.InvariantCulture);
                 if (_show)
                 {
                     this.ShowPosGoogleMaps(_lat, _long);
@@ -303,9 +303,9 @@ namespace NorleTia
                 }
                 XmlNode node = documentElement.SelectSingleNode("/DistanceMatrixResponse/row/element/duration/value");
                 // Distance Matrix returns duration in seconds and distance in metres.
-                _time = Convert.ToInt32(node.InnerXml.ToString());
+                _time = Convert.ToInt32(node.InnerXml);
                 node = documentElement.SelectSingleNode("/DistanceMatrixResponse/row/element/distance/value");
-                _distance = Convert.ToDouble(node.InnerXml.ToString(), CultureInfo.InvariantCulture);
+                _distance = Convert.ToDouble(node.InnerXml, CultureInfo.InvariantCulture);
                 if (_show)
                 {
                     this.ShowMapFromGeoPosGoogleMaps(_fromLat, _fromLong, _toLat, _toLong);
