@@ -423,17 +423,17 @@ namespace NorleTia
 
         private void ShowPosGoogleMaps(double _lat, double _long)
         {
-            string startInfo = "http://maps.google.com/maps?f=q&hl=en&q=" + _lat.ToString(CultureInfo.InvariantCulture) + "," + _long.ToString(CultureInfo.InvariantCulture);
+            string url = "http://maps.google.com/maps?f=q&hl=en&q=" + _lat.ToString(CultureInfo.InvariantCulture) + "," + _long.ToString(CultureInfo.InvariantCulture);
             // Process.Start with a URL opens the default browser; it runs on the calling thread
             // and throws if no handler is registered.
-            Process.Start(startInfo);
+            Process.Start(url);
         }
 
         private void ShowMapFromGeoPosGoogleMaps(double _fromLat, double _fromLong, double _toLat, double _toLong)
         {
-            string startInfo = "http://maps.google.com/maps?saddr=" + _fromLat.ToString(CultureInfo.InvariantCulture) + "," + _fromLong.ToString(CultureInfo.InvariantCulture);
-            startInfo = startInfo + "&daddr=" + _toLat.ToString(CultureInfo.InvariantCulture) + "," + _toLong.ToString(CultureInfo.InvariantCulture);
-            Process.Start(startInfo);
+            string url = "http://maps.google.com/maps?saddr=" + _fromLat.ToString(CultureInfo.InvariantCulture) + "," + _fromLong.ToString(CultureInfo.InvariantCulture);
+            url = url + "&daddr=" + _toLat.ToString(CultureInfo.InvariantCulture) + "," + _toLong.ToString(CultureInfo.InvariantCulture);
+            Process.Start(url);
         }
 
         private void ShowMapFromAddressGoogleMaps(string _fromAddress1, string _fromAddress2, string _fromPostCode, string _fromCity, string _fromCountry, string _toAddress1, string _toAddress2, string _toPostCode, string _toCity, string _toCountry)
@@ -445,15 +445,15 @@ namespace NorleTia
 
         private void ShowPosBingMaps(double _lat, double _long)
         {
-            string startInfo = "http://www.bing.com/maps/?v=2&where1=" + _lat.ToString(CultureInfo.InvariantCulture) + "," + _long.ToString(CultureInfo.InvariantCulture);
-            Process.Start(startInfo);
+            string url = "http://www.bing.com/maps/?v=2&where1=" + _lat.ToString(CultureInfo.InvariantCulture) + "," + _long.ToString(CultureInfo.InvariantCulture);
+            Process.Start(url);
         }
 
         private void ShowMapFromGeoPosBingMaps(double _fromLat, double _fromLong, double _toLat, double _toLong)
         {
-            string startInfo = "http://bing.com/maps/default.aspx?v=2&rtp=pos." + _fromLat.ToString(CultureInfo.InvariantCulture) + "_" + _fromLong.ToString(CultureInfo.InvariantCulture);
-            startInfo = startInfo + "~pos." + _toLat.ToString(CultureInfo.InvariantCulture) + "_" + _toLong.ToString(CultureInfo.InvariantCulture);
-            Process.Start(startInfo);
+            string url = "http://bing.com/maps/default.aspx?v=2&rtp=pos." + _fromLat.ToString(CultureInfo.InvariantCulture) + "_" + _fromLong.ToString(CultureInfo.InvariantCulture);
+            url = url + "~pos." + _toLat.ToString(CultureInfo.InvariantCulture) + "_" + _toLong.ToString(CultureInfo.InvariantCulture);
+            Process.Start(url);
         }
     }
 }
