@@ -267,15 +267,15 @@ namespace NorleTia
         }
 
         [DllImport("wininet.dll")]
-        private static extern bool InternetGetConnectedState(out int conn, int val);
+        private static extern bool InternetGetConnectedState(out int _flags, int _reserved);
         /// <summary>
         /// Only the local connection state is checked; a true result does not mean the map service
         /// is reachable.
         /// </summary>
         private bool CheckInternetConnection()
         {
-            int num;
-            return InternetGetConnectedState(out num, 0);
+            int flags;
+            return InternetGetConnectedState(out flags, 0);
         }
 
         private int FindDistanceAndTimeFromGeoPosGoogleMaps(double _fromLat, double _fromLong, double _toLat, double _toLong, int _mode, int _avoid, ref int _time, ref double _distance, bool _show, ref string _errorMsg)
